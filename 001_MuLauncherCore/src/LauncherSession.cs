@@ -73,7 +73,7 @@ public sealed class LauncherSession
         {
             // Offline is normal: don't block play if there's a game to play.
             return new(
-                IsInstalled ? LauncherStatus.Offline : LauncherStatus.Broken,
+                IsInstalled ? LauncherStatus.Offline : LauncherStatus.Unavailable,
                 null, null, installed, Describe(e));
         }
 
@@ -94,7 +94,7 @@ public sealed class LauncherSession
         IProgress<UpdateProgress>? progress = null,
         CancellationToken ct = default)
     {
-        // An Offline or Broken result carries neither, so there is nothing to apply.
+        // An Offline or Unavailable result carries neither, so there is nothing to apply.
         if (check.Manifest is null || check.Plan is null)
             throw new InvalidOperationException("Nothing to install: the release server was not reachable.");
         if (check.Plan.IsUpToDate)

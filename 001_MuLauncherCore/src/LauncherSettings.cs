@@ -40,6 +40,8 @@ public sealed record LauncherSettings
         { return new(); }
     }
 
+    public LauncherSettings WithInstallPath(string installPath) => this with { InstallPath = installPath };
+
     public void Save(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

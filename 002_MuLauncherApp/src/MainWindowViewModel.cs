@@ -375,6 +375,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         try
         {
+            // A non-empty foreign folder gets a free game folder inside it instead.
+            chosen = LauncherSettings.InstallPathForPickedFolder(chosen, Config);
             Directory.CreateDirectory(chosen);
             // CreateDirectory succeeding does not prove files can be written, so writability is
             // tested separately.
