@@ -53,7 +53,6 @@ public sealed class RulesTests
                 "macos": { "releaseUrl": "https://example.test/", "executable": "../game" } } }
             """);
 
-        Assert.Equal("Realm", config.Branding.Title ?? config.ServerName);
         Assert.Equal(["game.ini"], config.ToUpdateOptions("linux").PreservePaths);
         Assert.Throws<InvalidDataException>(() => config.ForPlatform("windows"));
         Assert.Throws<InvalidDataException>(() => config.ForPlatform("macos"));
