@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace MuLauncher.Core;
 
 /// <summary>
@@ -29,6 +31,9 @@ public sealed class ObjectDownloader(HttpClient http, Uri baseUri, TimeSpan stal
                 new Uri(baseUri, $"objects/{file.Sha256[..2]}/{file.Sha256}"),
                 HttpCompletionOption.ResponseHeadersRead, stall.Token);
             response.EnsureSuccessStatusCode();
+            // Hashed as it arrives, so a large object is not read back from disk to be checked.
+            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            long size = 0;
             await using (var body = await response.Content.ReadAsStreamAsync(stall.Token))
             await using (var output = File.Create(temp))
             {
@@ -38,11 +43,13 @@ public sealed class ObjectDownloader(HttpClient http, Uri baseUri, TimeSpan stal
                 {
                     stall.CancelAfter(stallTimeout);
                     await output.WriteAsync(buffer.AsMemory(0, read), stall.Token);
+                    sha.AppendData(buffer, 0, read);
+                    size += read;
                     onBytes(read);
                 }
             }
 
-            if (!await MatchesAsync(temp, file, ct))
+            if (size != file.Size || Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant() != file.Sha256)
                 throw new InvalidDataException($"'{file.Path}' arrived damaged: its size or SHA-256 does not match the manifest.");
             File.Move(temp, staged, overwrite: true);
             return staged;
