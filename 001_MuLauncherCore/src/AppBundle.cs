@@ -35,13 +35,23 @@ public static class FileModes
 public static class GameProcess
 {
     public static bool IsRunning(string executablePath)
-        => FindRunning(executablePath).Count > 0;
+    {
+        // Only the answer is wanted: release the matches, or every poll leaks their handles.
+        var found = FindRunning(executablePath);
+        foreach (var p in found)
+        {
+            p.Dispose();
+        }
+        return found.Count > 0;
+    }
 
     public static IReadOnlyList<Process> FindRunning(string executablePath)
     {
         string target = RealPath(executablePath);
         var found = new List<Process>();
-        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(target)))
+        // Only Windows drops the extension (".exe") from a process name; elsewhere it is the file name.
+        string name = OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(target) : Path.GetFileName(target);
+        foreach (var p in Process.GetProcessesByName(name))
         {
             try
             {

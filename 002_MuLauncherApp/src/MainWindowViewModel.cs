@@ -129,7 +129,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         IsProgressIndeterminate = true;
 
         // Each check makes a fresh token source; Cancel only reaches the operation that started
-        // last.
+        // last. The previous one is done with, so it is released.
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         try
         {
@@ -259,6 +260,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         _clock.Restart();
         _progressTimer.Start();
 
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         // The callback runs on the background thread and only stores the newest value; the timer
         // reads it on the UI thread.
@@ -298,10 +300,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             _progressTimer.Stop();
             IsProgressVisible = false;
+            // In the finally so every exit path, including the success path's nested check and an
+            // exception not caught above, ends not busy.
+            IsBusy = false;
         }
-        // Repeated after the finally so every exit path, including the success path's nested
-        // check, ends not busy.
-        IsBusy = false;
     }
 
     private void ShowProgress()
@@ -414,6 +416,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     public void Dispose()
     {
         _cts?.Cancel();
+        _cts?.Dispose();
         _progressTimer.Stop();
         // Disposes the client even when it was passed in by the caller.
         _http.Dispose();

@@ -100,6 +100,26 @@ public sealed class LauncherSessionTests : IDisposable
     }
 
     [Fact]
+    public async Task UpdateIsRefusedWhileAGameWithADottedNameRuns()
+    {
+        await _release.PublishAsync("1", ("game.x86_64", "v1"));
+        var config = LauncherConfig.Parse(_release.ConfigJson().Replace("\"game\"", "\"game.x86_64\""));
+        var session = new LauncherSession(config, LauncherConfig.CurrentPlatform, _release.Install, new HttpClient());
+        // A real process started from the executable's path: a copy of sleep.
+        Directory.CreateDirectory(_release.Install);
+        File.Copy("/bin/sleep", session.ExecutablePath);
+        using var game = System.Diagnostics.Process.Start(session.ExecutablePath, "30");
+        try
+        {
+            await Assert.ThrowsAsync<GameRunningException>(async () => await session.UpdateAsync(await session.CheckAsync()));
+        }
+        finally
+        {
+            game.Kill();
+        }
+    }
+
+    [Fact]
     public async Task AnObjectThatDoesNotMatchItsHashLeavesTheInstallUntouched()
     {
         await _release.PublishAsync("1", ("game", "v1"));
