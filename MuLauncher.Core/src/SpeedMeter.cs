@@ -7,9 +7,9 @@ namespace MuLauncher.Core;
 public sealed class SpeedMeter
 {
     private readonly Queue<(TimeSpan At, long Bytes)> _samples = new();
-    private TimeSpan window;
+    private readonly TimeSpan _window;
 
-    public SpeedMeter(TimeSpan window) => this.window = window;
+    public SpeedMeter(TimeSpan window) => _window = window;
     public SpeedMeter() : this(TimeSpan.FromSeconds(3)) { }
 
     public double BytesPerSecond { get; private set; }
@@ -17,7 +17,7 @@ public sealed class SpeedMeter
     public void Add(TimeSpan at, long bytesDone)
     {
         _samples.Enqueue((at, bytesDone));
-        while (_samples.Count > 2 && at - _samples.Peek().At > window) _samples.Dequeue();
+        while (_samples.Count > 2 && at - _samples.Peek().At > _window) _samples.Dequeue();
 
         var first = _samples.Peek();
         var seconds = (at - first.At).TotalSeconds;

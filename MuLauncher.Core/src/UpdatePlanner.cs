@@ -57,10 +57,10 @@ public static class UpdatePlanner
             // content, same size, same write time we recorded. A file
             // modified in place gets a new write time and is hashed.
             if (!options.FullVerify
-                && installed.TryGetValue(file.Path, out var sf)
-                && sf.Sha256 == file.Sha256
-                && sf.Size == info.Length
-                && sf.LastWriteUtcTicks == info.LastWriteTimeUtc.Ticks)
+                && installed.TryGetValue(file.Path, out var recorded)
+                && recorded.Sha256 == file.Sha256
+                && recorded.Size == info.Length
+                && recorded.LastWriteUtcTicks == info.LastWriteTimeUtc.Ticks)
                 continue;
 
             // Reached on FullVerify, on no state entry, or when any recorded field differs.

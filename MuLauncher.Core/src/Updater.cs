@@ -57,7 +57,7 @@ public sealed class Updater
         // At least one slot, so a zero or negative option cannot block every download.
         using var gate = new SemaphoreSlim(Math.Max(1, _options.MaxParallelDownloads));
         var staged = new Dictionary<string, string>(StringComparer.Ordinal);
-        async Task One(ManifestFile file)
+        async Task DownloadOne(ManifestFile file)
         {
             await gate.WaitAsync(ct);
             try
@@ -73,7 +73,7 @@ public sealed class Updater
             finally { gate.Release(); }
         }
         // One failed object fails the whole apply before anything in the install folder changes.
-        await Task.WhenAll(objects.Select(One));
+        await Task.WhenAll(objects.Select(DownloadOne));
 
         // Paths with identical content each get their own copy; the last one
         // takes the staged file by rename.
