@@ -31,7 +31,7 @@ public sealed class App : Application
                 var platform = LauncherConfig.CurrentPlatform;
                 // The result is discarded; the call runs only so an unsupported platform throws
                 // here, before any window exists, and falls into the catch below.
-                config.ForPlatform(platform);   // validation up front: a bad platform entry fails here
+                config.ForPlatform(platform);
 
                 // Branding comes from the launcher's own config, not a hard-coded brand.
                 Resources["Accent"] = new SolidColorBrush(Color.Parse(config.Branding.AccentColor));

@@ -87,7 +87,7 @@ public sealed class BrandingAssets
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException or UnauthorizedAccessException)
         {
-            // ArgumentException here also covers a relative path rejected by ValidateRelativePath,
+            // InvalidDataException here also covers a relative path rejected by ValidateRelativePath,
             // so a bad path in the config yields no picture instead of a crash.
             return null; // Unreadable, outside the folder, or not a picture.
         }

@@ -1,7 +1,7 @@
 namespace MuLauncher.Core;
 
 /// <summary>
-/// Only the names are given here; what sets each value is not part of this file.
+/// What a check found: see <see cref="LauncherSession.CheckAsync"/>, which sets each value.
 /// </summary>
 public enum LauncherStatus
 {
